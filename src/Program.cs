@@ -401,7 +401,7 @@ namespace BridaLio
                                 }
                                 if (propName == "allownonprovisionabledevices")
                                 {
-                                    strBuildAway1 = val.ToString();
+                                    strBuildAway = val.ToString();
                                 }
                                 if (propName == "devicepasswordenabled")
                                 {

@@ -63,19 +63,10 @@ public class ProgramTests : IDisposable
         "OWAMailboxPolicy:Staff\nImapEnabled:False\nIMAPUseProtocolDefaults:True\nImapMessagesRetrievalMimeFormat:BestBodyFormat\n" +
         "PopEnabled:True\nPopUseProtocolDefaults:False\nPopMessagesRetrievalMimeFormat:TextOnly\nMAPIEnabled:True\n")]
     [InlineData("GET_OWAPOLICY", "", "Success\nDefault\nStaff\n")]
+    [InlineData("GET_ACTIVESYNC_POLICY", "", "Success\nDefault\nTrue\nFalse\nTrue\nRestricted\nFalse\nTrue\nFalse\n")]
     public void ReadJobs(string job, string alias, string expected)
     {
         Assert.Equal(expected, Run(job, alias));
-    }
-
-    [Fact]
-    public void GetActiveSyncPolicy()
-    {
-        string[] lines = Run("GET_ACTIVESYNC_POLICY", version: "8").Split('\n');
-
-        Assert.Equal("Success", lines[0]);
-        Assert.Equal(["Default", "Restricted"], new[] { lines[1], lines[5] });
-        Assert.Equal(["True", "False"], new[] { lines[4], lines[8] });
     }
 
     [Fact]
