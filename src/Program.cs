@@ -100,7 +100,7 @@ namespace BridaLio
             }
             catch(Exception exx)
             {
-                
+                throw new Exception(exx.Message);
             }
 
                     System.Management.Automation.Runspaces.RunspaceConfiguration config = System.Management.Automation.Runspaces.RunspaceConfiguration.Create();
@@ -358,7 +358,7 @@ namespace BridaLio
                     }
                     catch (Exception ex)
                     {
-                        collObjects.Add(new PSObject(ex.Message));
+                        throw new Exception(ex.Message);
                     }
 
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
@@ -445,7 +445,7 @@ namespace BridaLio
                     }
                     catch (Exception ex)
                     {
-                        collObjects.Add(new PSObject(ex.Message));
+                        throw new Exception(ex.Message);
                     }
 
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
@@ -818,7 +818,7 @@ namespace BridaLio
                     }
                     catch (Exception ex)
                     {
-                        collObjects.Add(new PSObject(ex.Message));
+                        throw new Exception(ex.Message);
                     }
 
                     if (pipeline.Error != null && pipeline.Error.Count > 0)

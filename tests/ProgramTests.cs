@@ -69,6 +69,20 @@ public class ProgramTests : IDisposable
         Assert.Equal(expected, Run(job, alias));
     }
 
+    [Theory]
+    [InlineData("GET_SENDAS", "jsmith")]
+    [InlineData("GET_OWAPOLICY", "")]
+    [InlineData("GET_ACTIVESYNC_POLICY", "")]
+    public void ReadJobWhoseQueryFails(string job, string alias)
+    {
+        File.WriteAllText(OrganizationFile, "{");
+
+        string output = Run(job, alias);
+
+        Assert.DoesNotContain("Success", output);
+        Assert.Contains("Conversion from JSON failed", output);
+    }
+
     [Fact]
     public void CreateMailbox()
     {
