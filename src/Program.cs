@@ -17,7 +17,7 @@ namespace BridaLio
         static String userEmail = "";
         static String txtDatabase = "";
         static String txtAlias = "";
-        static String txtExchnageVersion = "";
+        static String txtExchangeVersion = "";
 
         /// <summary>
         /// The main entry point for the application.
@@ -89,7 +89,7 @@ namespace BridaLio
                             txtDatabase += strLine;
                             break;
                         case 11:
-                            txtExchnageVersion = strLine;
+                            txtExchangeVersion = strLine;
                             break;
                     }
                     
@@ -106,7 +106,7 @@ namespace BridaLio
                     System.Management.Automation.Runspaces.RunspaceConfiguration config = System.Management.Automation.Runspaces.RunspaceConfiguration.Create();
                     System.Management.Automation.Runspaces.PSSnapInException warning;
 
-                    if (txtExchnageVersion == "14")
+                    if (txtExchangeVersion == "14")
                     {
                         config.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out warning);
                         if (warning != null)
@@ -166,7 +166,7 @@ namespace BridaLio
 
                     try
                     {
-                        if (txtExchnageVersion == "14")
+                        if (txtExchangeVersion == "14")
                         {
                             config.RemovePSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out warning);
                         }
@@ -183,7 +183,7 @@ namespace BridaLio
 
         private static void MoveMailbox(string strIdentity, System.Management.Automation.Runspaces.RunspaceConfiguration config, System.Management.Automation.Runspaces.PSSnapInException warning)
         {
-            if (txtExchnageVersion == "14")
+            if (txtExchangeVersion == "14")
             {
                 RemoveMoveRequest(strIdentity, config, warning);
 
