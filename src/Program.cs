@@ -379,8 +379,8 @@ namespace BridaLio
                     StreamWriter writer = new StreamWriter(outFn);
                     writer.WriteLine("Success");
 
-                    string strBuildAway = "";
-                    string strBuildAway1 = "";
+                    string strAllowNonProvisionableDevices = "";
+                    string strDevicePasswordEnabled = "";
                     string strDefaultPolicy = "";
                     string strName = "";
                     foreach (PSObject outputResults in collObjects)
@@ -401,11 +401,11 @@ namespace BridaLio
                                 }
                                 if (propName == "allownonprovisionabledevices")
                                 {
-                                    strBuildAway = val.ToString();
+                                    strAllowNonProvisionableDevices = val.ToString();
                                 }
                                 if (propName == "devicepasswordenabled")
                                 {
-                                    strBuildAway1 = val.ToString();
+                                    strDevicePasswordEnabled = val.ToString();
                                 }
                                 if (propName == "isdefaultpolicy")
                                 {
@@ -416,8 +416,8 @@ namespace BridaLio
                         }
 
                         writer.WriteLine(strName);
-                        writer.WriteLine(strBuildAway);
-                        writer.WriteLine(strBuildAway1);
+                        writer.WriteLine(strAllowNonProvisionableDevices);
+                        writer.WriteLine(strDevicePasswordEnabled);
                         writer.WriteLine(strDefaultPolicy);
                     }
                     writer.Close();
