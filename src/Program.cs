@@ -385,10 +385,8 @@ namespace BridaLio
                     string strName = "";
                     foreach (PSObject outputResults in collObjects)
                     {
-                        foreach (PSPropertyInfo pro in outputResults.Properties)
+                        foreach (PSPropertyInfo prop in outputResults.Properties)
                         {
-
-                            PSProperty prop = (PSProperty)pro;
                             String propName = prop.Name;
                             Object val = prop.Value;
 
@@ -469,10 +467,8 @@ namespace BridaLio
 
                     foreach (PSObject outputResults in collObjects)
                     {
-                        foreach (PSPropertyInfo pro in outputResults.Properties)
+                        foreach (PSPropertyInfo prop in outputResults.Properties)
                         {
-                            
-                            PSProperty prop = (PSProperty)pro;
                             String propName = prop.Name;
                             Object val = prop.Value;
 
@@ -537,10 +533,8 @@ namespace BridaLio
 
                     foreach(PSObject outputResults in collObjects)
                     {
-                        foreach(PSPropertyInfo pro in outputResults.Properties)
+                        foreach(PSPropertyInfo prop in outputResults.Properties)
                         {
-                            
-                            PSProperty prop = (PSProperty)pro;
                             String propName = prop.Name;
                             Object val = prop.Value;
 
@@ -644,10 +638,8 @@ namespace BridaLio
 
                     foreach (PSObject outputResults in collObjects)
                     {
-                        foreach (PSPropertyInfo pro in outputResults.Properties)
+                        foreach (PSPropertyInfo prop in outputResults.Properties)
                         {
-
-                            PSProperty prop = (PSProperty)pro;
                             String propName = prop.Name;
                             Object val = prop.Value;
 
@@ -726,10 +718,8 @@ namespace BridaLio
 
                     foreach (PSObject outputResults in collObjects)
                     {
-                        foreach (PSPropertyInfo pro in outputResults.Properties)
+                        foreach (PSPropertyInfo prop in outputResults.Properties)
                         {
-
-                            PSProperty prop = (PSProperty)pro;
                             String propName = prop.Name;
                             Object val = prop.Value;
 
@@ -841,10 +831,8 @@ namespace BridaLio
 
                     foreach (PSObject outputResults in collObjects)
                     {
-                        foreach (PSPropertyInfo pro in outputResults.Properties)
+                        foreach (PSPropertyInfo prop in outputResults.Properties)
                         {
-
-                            PSProperty prop = (PSProperty)pro;
                             String propName = prop.Name;
                             Object val = prop.Value;
 

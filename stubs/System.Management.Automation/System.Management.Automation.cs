@@ -21,25 +21,22 @@ namespace System.Management.Automation
 
         internal PSObject(IDictionary<string, object> properties)
         {
-            Properties = properties.Select(pair => (PSPropertyInfo)new PSProperty(pair.Key, pair.Value)).ToList();
+            Properties = properties.Select(pair => new PSPropertyInfo(pair.Key, pair.Value)).ToList();
         }
 
         public List<PSPropertyInfo> Properties { get; }
     }
 
-    public abstract class PSPropertyInfo
+    public class PSPropertyInfo
     {
-        public string Name { get; protected set; }
-        public object Value { get; protected set; }
-    }
-
-    public class PSProperty : PSPropertyInfo
-    {
-        internal PSProperty(string name, object value)
+        internal PSPropertyInfo(string name, object value)
         {
             Name = name;
             Value = value;
         }
+
+        public string Name { get; }
+        public object Value { get; }
     }
 }
 
