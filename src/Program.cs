@@ -189,11 +189,10 @@ namespace BridaLio
 
                 using (System.Management.Automation.Runspaces.Runspace runspace = System.Management.Automation.Runspaces.RunspaceFactory.CreateRunspace(config))
                 {
-                    string scriptText = "New-MoveRequest";
                     runspace.Open();
                     using (System.Management.Automation.Runspaces.Pipeline pipeline = runspace.CreatePipeline())
                     {
-                        pipeline.Commands.Add(scriptText);
+                        pipeline.Commands.Add("New-MoveRequest");
                         pipeline.Commands[0].Parameters.Add("Identity", userEmail);
                         pipeline.Commands[0].Parameters.Add("TargetDatabase", txtDatabase);
                         pipeline.Commands[0].Parameters.Add("DomainController", domainController);
@@ -265,11 +264,10 @@ namespace BridaLio
         {
             using (System.Management.Automation.Runspaces.Runspace runspace = System.Management.Automation.Runspaces.RunspaceFactory.CreateRunspace(config))
             {
-                string scriptText = "Remove-Mailbox";
                 runspace.Open();
                 using (System.Management.Automation.Runspaces.Pipeline pipeline = runspace.CreatePipeline())
                 {
-                    pipeline.Commands.Add(scriptText);
+                    pipeline.Commands.Add("Remove-Mailbox");
                     pipeline.Commands[0].Parameters.Add("Identity", userEmail);
                     pipeline.Commands[0].Parameters.Add("Permanent", true);
                     pipeline.Commands[0].Parameters.Add("Confirm", false);
@@ -305,11 +303,10 @@ namespace BridaLio
         {
             using (System.Management.Automation.Runspaces.Runspace runspace = System.Management.Automation.Runspaces.RunspaceFactory.CreateRunspace(config))
             {
-                string scriptText = "Enable-Mailbox";
                 runspace.Open();
                 using (System.Management.Automation.Runspaces.Pipeline pipeline = runspace.CreatePipeline())
                 {
-                    pipeline.Commands.Add(scriptText);
+                    pipeline.Commands.Add("Enable-Mailbox");
                     pipeline.Commands[0].Parameters.Add("Identity", userEmail);
                     pipeline.Commands[0].Parameters.Add("Database", txtDatabase);
                     pipeline.Commands[0].Parameters.Add("Alias", txtAlias);
@@ -860,8 +857,7 @@ namespace BridaLio
                 runspace.Open();
                 using (System.Management.Automation.Runspaces.Pipeline pipeline = runspace.CreatePipeline())
                 {
-                    string scriptText = "Remove-MoveRequest";
-                    pipeline.Commands.Add(scriptText);
+                    pipeline.Commands.Add("Remove-MoveRequest");
                     pipeline.Commands[0].Parameters.Add("Identity", userEmail);
                     pipeline.Commands[0].Parameters.Add("Confirm", false);
                     pipeline.Invoke();
