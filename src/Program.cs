@@ -201,7 +201,7 @@ namespace BridaLio
                         if (pipeline.Error != null && pipeline.Error.Count > 0)
                         {
                             StringBuilder builder3 = new StringBuilder();
-                            builder3.AppendFormat("Error calling Enable-Mailbox.", new object[0]);
+                            builder3.Append("Error calling Enable-Mailbox.");
                             foreach (object items in pipeline.Error.ReadToEnd())
                             {
                                 builder3.AppendFormat("{0}\n", items.ToString());
@@ -237,7 +237,7 @@ namespace BridaLio
                         if (pipeline.Error != null && pipeline.Error.Count > 0)
                         {
                             StringBuilder builder3 = new StringBuilder();
-                            builder3.AppendFormat("Error calling Enable-Mailbox.", new object[0]);
+                            builder3.Append("Error calling Enable-Mailbox.");
                             foreach (object items in pipeline.Error.ReadToEnd())
                             {
                                 builder3.AppendFormat("{0}\n", items.ToString());
@@ -277,7 +277,7 @@ namespace BridaLio
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
                     {
                         StringBuilder builder3 = new StringBuilder();
-                        builder3.AppendFormat("Error calling Enable-Mailbox.", new object[0]);
+                        builder3.Append("Error calling Enable-Mailbox.");
                         foreach (object items in pipeline.Error.ReadToEnd())
                         {
                             builder3.AppendFormat("{0}\n", items.ToString());
@@ -316,7 +316,7 @@ namespace BridaLio
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
                     {
                         StringBuilder builder3 = new StringBuilder();
-                        builder3.AppendFormat("Error calling script.", new object[0]);
+                        builder3.Append("Error calling script.");
                         foreach (object items in pipeline.Error.ReadToEnd())
                         {
                             builder3.AppendFormat("{0}\n", items.ToString());
@@ -361,7 +361,7 @@ namespace BridaLio
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
                     {
                         StringBuilder builder3 = new StringBuilder();
-                        builder3.AppendFormat("Error calling Mailbox Features.", new object[0]);
+                        builder3.Append("Error calling Mailbox Features.");
                         foreach (object items in pipeline.Error.ReadToEnd())
                         {
                             builder3.AppendFormat("{0}\n", items.ToString());
@@ -446,7 +446,7 @@ namespace BridaLio
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
                     {
                         StringBuilder builder3 = new StringBuilder();
-                        builder3.AppendFormat("Error calling Mailbox Features.", new object[0]);
+                        builder3.Append("Error calling Mailbox Features.");
                         foreach (object items in pipeline.Error.ReadToEnd())
                         {
                             builder3.AppendFormat("{0}\n", items.ToString());
@@ -512,7 +512,7 @@ namespace BridaLio
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
                     {
                         StringBuilder builder3 = new StringBuilder();
-                        builder3.AppendFormat("Error calling Mailbox Features.", new object[0]);
+                        builder3.Append("Error calling Mailbox Features.");
                         foreach (object items in pipeline.Error.ReadToEnd())
                         {
                             builder3.AppendFormat("{0}\n", items.ToString());
@@ -617,7 +617,7 @@ namespace BridaLio
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
                     {
                         StringBuilder builder3 = new StringBuilder();
-                        builder3.AppendFormat("Error calling Enable-Mailbox.", new object[0]);
+                        builder3.Append("Error calling Enable-Mailbox.");
                         foreach (object items in pipeline.Error.ReadToEnd())
                         {
                             builder3.AppendFormat("{0}\n", items.ToString());
@@ -697,7 +697,7 @@ namespace BridaLio
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
                     {
                         StringBuilder builder3 = new StringBuilder();
-                        builder3.AppendFormat("Error calling script.", new object[0]);
+                        builder3.Append("Error calling script.");
                         foreach (object items in pipeline.Error.ReadToEnd())
                         {
                             builder3.AppendFormat("{0}\n", items.ToString());
@@ -759,7 +759,7 @@ namespace BridaLio
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
                     {
                         StringBuilder builder3 = new StringBuilder();
-                        builder3.AppendFormat("Error calling script.", new object[0]);
+                        builder3.Append("Error calling script.");
                         foreach (object items in pipeline.Error.ReadToEnd())
                         {
                             builder3.AppendFormat("{0}\n", items.ToString());
@@ -811,7 +811,7 @@ namespace BridaLio
                     if (pipeline.Error != null && pipeline.Error.Count > 0)
                     {
                         StringBuilder builder3 = new StringBuilder();
-                        builder3.AppendFormat("Error calling script.", new object[0]);
+                        builder3.Append("Error calling script.");
                         foreach (object items in pipeline.Error.ReadToEnd())
                         {
                             builder3.AppendFormat("{0}\n", items.ToString());
