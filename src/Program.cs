@@ -40,9 +40,9 @@ namespace BridaLio
                 try
                 {
                     FileStream outFn = new FileStream(strOutFile, FileMode.Create, FileAccess.Write);
-                    StreamWriter InWriter = new StreamWriter(outFn);
-                    InWriter.Write(ex.Message);
-                    InWriter.Close();
+                    StreamWriter writer = new StreamWriter(outFn);
+                    writer.Write(ex.Message);
+                    writer.Close();
                 }
                 catch(Exception eex)
                 {
@@ -213,9 +213,9 @@ namespace BridaLio
                         strOutFile = strOutFile + FILE_OUT;
 
                         FileStream outFn = new FileStream(strOutFile, FileMode.Create, FileAccess.Write);
-                        StreamWriter InWriter = new StreamWriter(outFn);
-                        InWriter.WriteLine("Success");
-                        InWriter.Close();
+                        StreamWriter writer = new StreamWriter(outFn);
+                        writer.WriteLine("Success");
+                        writer.Close();
 
                         pipeline.Stop();
                     }
@@ -249,9 +249,9 @@ namespace BridaLio
                         strOutFile = strOutFile + FILE_OUT;
 
                         FileStream outFn = new FileStream(strOutFile, FileMode.Create, FileAccess.Write);
-                        StreamWriter InWriter = new StreamWriter(outFn);
-                        InWriter.WriteLine("Success");
-                        InWriter.Close();
+                        StreamWriter writer = new StreamWriter(outFn);
+                        writer.WriteLine("Success");
+                        writer.Close();
 
                         pipeline.Stop();
                     }
@@ -289,9 +289,9 @@ namespace BridaLio
                     strOutFile = strOutFile + FILE_OUT;
 
                     FileStream outFn = new FileStream(strOutFile, FileMode.Create, FileAccess.Write);
-                    StreamWriter InWriter = new StreamWriter(outFn);
-                    InWriter.WriteLine("Success");
-                    InWriter.Close();
+                    StreamWriter writer = new StreamWriter(outFn);
+                    writer.WriteLine("Success");
+                    writer.Close();
 
                     pipeline.Stop();
                 }
@@ -328,9 +328,9 @@ namespace BridaLio
                     strOutFile = strOutFile + FILE_OUT;
 
                     FileStream outFn = new FileStream(strOutFile, FileMode.Create, FileAccess.Write);
-                    StreamWriter InWriter = new StreamWriter(outFn);
-                    InWriter.WriteLine("Success");
-                    InWriter.Close();
+                    StreamWriter writer = new StreamWriter(outFn);
+                    writer.WriteLine("Success");
+                    writer.Close();
 
                     pipeline.Stop();
                 }
@@ -773,9 +773,9 @@ namespace BridaLio
                         strOutFile = strOutFile + FILE_OUT;
 
                         FileStream outFn = new FileStream(strOutFile, FileMode.Create, FileAccess.Write);
-                        StreamWriter InWriter = new StreamWriter(outFn);
-                        InWriter.Write("Success");
-                        InWriter.Close();
+                        StreamWriter writer = new StreamWriter(outFn);
+                        writer.Write("Success");
+                        writer.Close();
                     }
                     catch (Exception ex)
                     {
