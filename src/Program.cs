@@ -44,7 +44,7 @@ namespace BridaLio
                     writer.Write(ex.Message);
                     writer.Close();
                 }
-                catch(Exception eex)
+                catch(Exception)
                 {
                     
                 }
@@ -64,9 +64,9 @@ namespace BridaLio
 
             try
             {
-                FileStream FN       = new FileStream(strInFile, FileMode.Open, FileAccess.Read);
+                FileStream inFn     = new FileStream(strInFile, FileMode.Open, FileAccess.Read);
                 int nLineCount      = 0;
-                StreamReader reader = new StreamReader(FN);
+                StreamReader reader = new StreamReader(inFn);
                 while ((strLine = reader.ReadLine()) != null)
                 {
                     nLineCount++;
@@ -98,9 +98,9 @@ namespace BridaLio
                 reader.Close();
 
             }
-            catch(Exception exx)
+            catch(Exception ex)
             {
-                throw new Exception(exx.Message);
+                throw new Exception(ex.Message);
             }
 
                     System.Management.Automation.Runspaces.RunspaceConfiguration config = System.Management.Automation.Runspaces.RunspaceConfiguration.Create();
@@ -175,7 +175,7 @@ namespace BridaLio
                             config.RemovePSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out warning);
                         }
                     }
-                    catch (Exception exE)
+                    catch (Exception)
                     {
 
                     }
@@ -777,7 +777,7 @@ namespace BridaLio
                         writer.Write("Success");
                         writer.Close();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
 
                     }
