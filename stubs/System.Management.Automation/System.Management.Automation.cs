@@ -13,12 +13,6 @@ namespace System.Management.Automation
 {
     public class PSObject
     {
-        public PSObject(object obj)
-            : this(obj.GetType().GetProperties().Where(property => property.GetIndexParameters().Length == 0)
-                .ToDictionary(property => property.Name, property => property.GetValue(obj)))
-        {
-        }
-
         internal PSObject(IDictionary<string, object> properties)
         {
             Properties = properties.Select(pair => new PSPropertyInfo(pair.Key, pair.Value)).ToList();
